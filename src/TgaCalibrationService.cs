@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Windows.Input;
 using CalroVex.InstrumentMercuryTypes.Actions.Commands;
 using CalroVex.InstrumentSupport;
 using CalroVex.MercuryCommonCalibrationService;
@@ -459,6 +461,35 @@ namespace CalroVex.MercuryTGACalibrationService
         public override void SelectCalibrationType(CalibrationTypes calibrationType)
         {
             throw new NotSupportedException();
+        }
+    }
+
+    public interface ITgaCalibrationService : INotifyPropertyChanged
+    {
+        List<ITest> CurieCalTests { get; set; }
+        List<ITest> CurieVerifyTests { get; set; }
+        bool CurieCalVerifyAfterCal { get; set; }
+        bool CurieVerifyCalIfFail { get; set; }
+        ITest DtaTest { get; set; }
+        string FileDirectory { get; set; }
+        ICommand RunAllCommand { get; }
+        ICommand QueueAllCommand { get; }
+        ICommand SchedAllCommand { get; }
+        void LoadLastUsedTests();
+        void SaveTestsToLastUsedFile();
+        List<ITest> GatherTests();
+        void SelectCalibrationType(CalibrationTypes calibrationType);
+    }
+
+    // The start; the execution service is registered for the host's running queue.
+    public static class TgaCalibrationModule
+    {
+        public static ITgaCalibrationService Start(IMercuryInstrument instrument)
+        {
+            var executionService = new ExecutionService(instrument);
+            ServiceLocator.Register<IUnitsService>(new UnitsService());
+            ServiceLocator.Register<IExecutionService>(executionService);
+            return new TgaCalibrationService(instrument, new TestService(), executionService);
         }
     }
 }

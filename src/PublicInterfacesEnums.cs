@@ -1,0 +1,8 @@
+namespace CalroVex.PublicInterfaces.Utils.Enums
+{
+    public enum NotificationLevel
+    {
+        Information,
+        Critical
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using CalroVex.MercuryCommonTestService.Model;
+
+namespace CalroVex.MercuryTGATestService
+{
+    public interface ITgaTest : ITest
+    {
+    }
+
+    [Serializable]
+    public class TgaTest : Test, ITgaTest
+    {
+    }
+}

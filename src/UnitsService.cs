@@ -1,0 +1,10 @@
+namespace CalroVex.MercuryCommonUnitsService
+{
+    public interface IUnitsService
+    {
+    }
+
+    public class UnitsService : IUnitsService
+    {
+    }
+}
