@@ -55,7 +55,7 @@ namespace CalroVex.Example
             }
             catch (NotSupportedException ex)
             {
-                Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.GetType().Name + ": " + ex.Message);
             }
             Print("calibration", service.CurieCalTests);
             Print("verification", service.CurieVerifyTests);

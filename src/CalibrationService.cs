@@ -205,7 +205,7 @@ namespace CalroVex.MercuryCommonCalibrationService
 
         public static void PopUpAddNewSchedule(List<ITest> tests)
         {
-            using (var form = new Form { Text = "Add new schedule", Width = 260, Height = 120 })
+            using (var form = new Form { Text = "Add new schedule", ClientSize = new System.Drawing.Size(240, 48) })
             {
                 var startTime = new DateTimePicker { Dock = DockStyle.Top, Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm" };
                 var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Left };
