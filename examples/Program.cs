@@ -32,6 +32,7 @@ namespace CalroVex.Example
             var instrument = new StandInInstrument("instrument") { HasCurieMagnet = true };
             var service = TgaCalibrationModule.Start(instrument);
             service.FileDirectory = Path.GetFullPath("results");
+            service.PropertyChanged += (sender, e) => { if (e.PropertyName == "ReInitialize") { AddDefaultTests(service); } };
             service.LoadLastUsedTests();
             if (service.CurieCalTests == null)
             {

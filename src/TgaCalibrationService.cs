@@ -130,7 +130,7 @@ namespace CalroVex.MercuryTGACalibrationService
             }
             catch (Exception ex)
             {
-                NotificationService.LogDebugMessage("Could not load last used calibration file due to exception, defaulting to new experiments: " + ex.InnerException, false);
+                NotificationService.LogDebugMessage("Could not load last used calibration file due to exception, defaulting to new experiments: " + (ex.InnerException ?? ex), false);
                 RaisePropertyChanged("ReInitialize");
             }
 
@@ -311,7 +311,7 @@ namespace CalroVex.MercuryTGACalibrationService
             catch (Exception ex)
             {
                 MainAppNotify.NotifyNoDialog(CalroVex.PublicInterfaces.Utils.Enums.NotificationLevel.Critical, 10000,
-                    "Failed to send last used cal to the instrument due to exception: " + ex.InnerException, null, false);
+                    "Failed to send last used cal to the instrument due to exception: " + (ex.InnerException ?? ex), null, false);
             }
         }
 
