@@ -249,7 +249,7 @@ namespace CalroVex.MercuryTGACalibrationService
         {
             if (test.TestType == MercuryProcedureType.Curie || test.TestType == MercuryProcedureType.TriangleCurie)
             {
-                test.SampleName = ((InstrumentItemBase)test.Standard).UserName;
+                test.SampleName = test.Standard.UserName;
             }
         }
 
