@@ -88,7 +88,7 @@ namespace CalroVex.MercuryCommonCalibrationService
             }
             SendToRunningQueue(tests);
             ExecutionService.Start.Execute(tests[0]);
-            TAMessageBox.Show(MainApp.App.MainForm, Resources.CalibrationStartTitle, Resources.CalitionStartedMessage, MessageBoxButtons.OK, MessageBoxIcon.Information, "");
+            TAMessageBox.Show(MainApp.App.MainForm, Resources.CalibrationStartTitle, Resources.CalibrationStartedMessage, MessageBoxButtons.OK, MessageBoxIcon.Information, "");
         }
 
         protected virtual void OnQueueAllCommand(object arg)

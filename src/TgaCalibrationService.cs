@@ -388,7 +388,7 @@ namespace CalroVex.MercuryTGACalibrationService
             }
 
             ExecutionService.Start.Execute(SendDtaToQueue());
-            TAMessageBox.Show(MainApp.App.MainForm,  Resources.CalibrationStartTitle, Resources.CalitionStartedMessage, MessageBoxButtons.OK, MessageBoxIcon.Information, "");
+            TAMessageBox.Show(MainApp.App.MainForm, Resources.CalibrationStartTitle, Resources.CalibrationStartedMessage, MessageBoxButtons.OK, MessageBoxIcon.Information, "");
         }
 
         protected override void OnQueueAllCommand(object arg)
